@@ -6,6 +6,7 @@ using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Deployment.WindowsInstaller;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace CanUpgradeAction
 {
