@@ -34,7 +34,7 @@ namespace CheckIfClusterAction
                 FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(prouexelocation);
                 session.Log("CheckIfInCluster-> Current Version: " + fileVersionInfo.FileVersion);
 
-                if (new Version(fileVersionInfo.FileVersion) > new Version(6, 8, 0))
+                if (new Version(fileVersionInfo.FileMajorPart, fileVersionInfo.FileMinorPart, fileVersionInfo.FileBuildPart) > new Version(6, 8, 0))
                 {
                     return ActionResult.Success;
                 }
