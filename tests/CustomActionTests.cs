@@ -1,7 +1,10 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
+using Microsoft.CSharp;
 using Microsoft.Deployment.WindowsInstaller;
 using Xunit;
 
@@ -56,6 +59,32 @@ namespace Tests
             Assert.Equal(ActionResult.Failure, run.Result);
             Assert.Contains("Exit code from ProU: 0", run.Output);
             Assert.Equal("CanUpgradeAction.CustomMsgBox", run.Dialog);
+        }
+
+        [Fact]
+        public void LicenseCheckThatDoesNotExitIsStoppedAndFails()
+        {
+            // a ProfileUnity.Host.exe at 6.8.1 whose /canupgrade writes its process id, then never exits
+            var exe = Path.Combine(Installer.Folder, "ProfileUnity-hanging.exe");
+            var source = "[assembly: System.Reflection.AssemblyFileVersion(\"6.8.1\")] class Program { static void Main() { "
+                + "System.IO.File.WriteAllText(@\"" + exe + ".pid\", System.Diagnostics.Process.GetCurrentProcess().Id.ToString()); "
+                + "System.Threading.Thread.Sleep(-1); } }";
+            var parameters = new CompilerParameters(new[] { "System.dll" }) { GenerateExecutable = true, OutputAssembly = exe };
+            Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(parameters, source).Errors);
+            try
+            {
+                var run = new Installer(EntryPoint, "CustomActionData", "prouexelocation={0}/ProfileUnity-hanging.exe");
+
+                Assert.Equal(ActionResult.Failure, run.Result);
+                Assert.Equal("CanUpgradeAction.CustomMsgBox", run.Dialog);
+                var pid = int.Parse(File.ReadAllText(exe + ".pid"));
+                Assert.DoesNotContain(Process.GetProcesses(), process => process.Id == pid && !process.HasExited);
+            }
+            finally
+            {
+                File.Delete(exe);
+                File.Delete(exe + ".pid");
+            }
         }
 
         [Theory]

@@ -85,9 +85,16 @@ namespace CanUpgradeAction
                             proc.StartInfo.CreateNoWindow = true;
                             proc.StartInfo.Verb = "runas";
                             proc.Start();
-                            proc.WaitForExit(30000);
-                            session.Log(string.Format("Exit code from ProU: {0}", proc.ExitCode));
-                            exitCode = proc.ExitCode;
+                            if (proc.WaitForExit(30000))
+                            {
+                                session.Log(string.Format("Exit code from ProU: {0}", proc.ExitCode));
+                                exitCode = proc.ExitCode;
+                            }
+                            else
+                            {
+                                session.Log("ProU did not exit within 30 seconds");
+                                proc.Kill();
+                            }
                         }
                     }
 
