@@ -39,7 +39,7 @@ namespace CheckIfClusterAction
                     return ActionResult.Success;
                 }
  
-                string mongodconfigfile = Path.Combine(ProgramFilesx86(), "MongoDB\\mongod.cfg");
+                string mongodconfigfile = Path.Combine(ProgramFiles(), "MongoDB\\mongod.cfg");
                 if (File.Exists(mongodconfigfile))
                 {
                     foreach (string line in File.ReadAllLines(mongodconfigfile))
@@ -71,7 +71,7 @@ namespace CheckIfClusterAction
             }
             return ActionResult.Success;
         }
-        private static string ProgramFilesx86()
+        private static string ProgramFiles()
         {
             if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
             {
